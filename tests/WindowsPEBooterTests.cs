@@ -22,6 +22,7 @@ namespace WindowsPEBooter.Tests
         private static readonly string StandIn = Path.Combine(StubsDir, "TBWinPE", "TBWinPE.exe");
 
         private readonly string tempDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly string workingFolder = Environment.CurrentDirectory;
         private readonly string isoPath;
         private readonly string logPath;
         private readonly ConfigurationManager configManager = new ConfigurationManager();
@@ -53,6 +54,7 @@ namespace WindowsPEBooter.Tests
 
         public void Dispose()
         {
+            Environment.CurrentDirectory = workingFolder;
             Directory.Delete(tempDir, true);
         }
 
@@ -112,18 +114,10 @@ namespace WindowsPEBooter.Tests
         [Fact]
         public void FindTBWinPEPath_FindsStandInFromWorkingFolder()
         {
-            var workingFolder = Environment.CurrentDirectory;
-            try
-            {
-                Environment.CurrentDirectory = StubsDir;
-                Assert.Equal(StandIn, Path.GetFullPath(bootManager.FindTBWinPEPath()));
-                Environment.CurrentDirectory = tempDir;
-                Assert.Null(bootManager.FindTBWinPEPath());
-            }
-            finally
-            {
-                Environment.CurrentDirectory = workingFolder;
-            }
+            Environment.CurrentDirectory = StubsDir;
+            Assert.Equal(StandIn, Path.GetFullPath(bootManager.FindTBWinPEPath()));
+            Environment.CurrentDirectory = tempDir;
+            Assert.Null(bootManager.FindTBWinPEPath());
         }
 
         [Fact]
@@ -144,19 +138,11 @@ namespace WindowsPEBooter.Tests
         {
             Assert.Equal(1, Program.Main(new string[0]));
 
-            var workingFolder = Environment.CurrentDirectory;
-            try
-            {
-                Environment.CurrentDirectory = StubsDir;
-                var answer = AnswerDialog(DialogResult.No);
-                Assert.Equal(0, Program.Main(new[] { isoPath }));
-                Assert.Equal("TBWinPE.exe [" + isoPath + "]", ReadStubLog());
-                Assert.False(answer.Enabled, "the restart question was not asked");
-            }
-            finally
-            {
-                Environment.CurrentDirectory = workingFolder;
-            }
+            Environment.CurrentDirectory = StubsDir;
+            var answer = AnswerDialog(DialogResult.No);
+            Assert.Equal(0, Program.Main(new[] { isoPath }));
+            Assert.Equal("TBWinPE.exe [" + isoPath + "]", ReadStubLog());
+            Assert.False(answer.Enabled, "the restart question was not asked");
         }
 
         /// <summary>
