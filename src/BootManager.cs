@@ -125,6 +125,13 @@ namespace WindowsPEBooter
                         Status = "TBWinPE 실행됨", 
                         Message = $"프로세스 ID: {process.Id}" 
                     });
+
+                    // The ISO is deleted after this returns, so the tool must be done with it first.
+                    if (configManager.Config.DeleteAfterBoot)
+                    {
+                        process.WaitForExit();
+                    }
+                    process.Dispose();
                     return true;
                 }
                 else

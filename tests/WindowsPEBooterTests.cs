@@ -73,6 +73,7 @@ namespace WindowsPEBooter.Tests
         public void ExecuteBoot_DeletesIsoWhenSettingsFileSays()
         {
             Assert.True(bootManager.ExecuteBoot(isoPath));
+            Assert.Equal("TBWinPE.exe [" + isoPath + "]", ReadStubLog());
             Assert.Equal("파일 삭제됨", statuses.Last());
             Assert.False(File.Exists(isoPath));
         }
